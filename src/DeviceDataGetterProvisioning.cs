@@ -519,7 +519,7 @@ internal static class DeviceDataGetterProvisioning
             "found. " + rejected);
     }
 
-    private static List<string> DiscoverSteamLibraryRoots()
+    internal static List<string> DiscoverSteamLibraryRoots()
     {
         List<string> steamRoots = [];
         using (RegistryKey? user = Registry.CurrentUser.OpenSubKey(

@@ -7,8 +7,9 @@ namespace LanmeFen.CryoRadio;
 internal enum UpdateCheckStatus
 {
     UpToDate,
-    UpdateAvailable,
-    Unavailable
+    Available,
+    Skipped,
+    Error
 }
 
 internal sealed record UpdateCheckResult(
