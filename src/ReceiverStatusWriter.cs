@@ -6,7 +6,7 @@ namespace LanmeFen.CryoRadio;
 /// </summary>
 internal static class ReceiverStatusWriter
 {
-    internal const string ReceiverVersion = "0.5.15-unified-pz-dayz-r22-signed-game-compatibility";
+    private const string ReceiverVersion = "0.5.15-unified-pz-dayz-r22-signed-game-compatibility";
 
     internal static void Write(BridgePaths paths, GatewayConfiguration configuration, ReceiverSnapshot? snapshot, bool audible, bool radioActive, bool stateValid, string reason, long sequence, double gain, double pan, string? error, string status)
     {

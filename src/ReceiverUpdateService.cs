@@ -122,7 +122,9 @@ internal static class ReceiverUpdateService
             try
             {
                 using var waited = Process.GetProcessById(processId);
-                waited.WaitForExit();
+                // Polled, because Mono's WaitForExit returns at once for a process it did not start.
+                while (!waited.HasExited)
+                    Thread.Sleep(250);
             }
             catch (ArgumentException)
             {
