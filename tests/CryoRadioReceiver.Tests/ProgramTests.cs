@@ -9,11 +9,8 @@ public sealed class ProgramTests
     [Fact]
     public void RepairIntegrationsSwitchReturnsTheRepairCodeAndWritesItsStatus()
     {
-        var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cryoradio-home-" + Guid.NewGuid().ToString("N"))).FullName;
-        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "CryoRadioReceiver.exe")}\" --repair-integrations --silent --installer") { UseShellExecute = false };
-        start.EnvironmentVariables["HOME"] = home;
-        using var receiver = Process.Start(start)!;
-        Assert.True(receiver.WaitForExit(60_000));
+        var home = NewFolder("cryoradio-home-");
+        using var receiver = RunReceiver(home, "--repair-integrations --silent --installer");
 
         // Without Steam, Project Zomboid is not installed and DayZ cannot be identified: attention
         // is needed, which the installer hears as 22.
@@ -21,6 +18,20 @@ public sealed class ProgramTests
         using var status = JsonDocument.Parse(File.ReadAllText(Path.Combine(home, ".local", "share", "LanmeFen", "CryoRadio", "integration-status-v1.json")));
         Assert.Equal("not-installed", status.RootElement.GetProperty("projectZomboid").GetProperty("status").GetString());
         Assert.Equal("needs-attention", status.RootElement.GetProperty("dayZ").GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public void AsALaunchWrapperStartsTheGameWithSteamsArgumentsInItsFolderAndEndsWithIt()
+    {
+        var gameFolder = NewFolder("cryoradio-game ");
+        var game = Path.Combine(gameFolder, "Game.sh");
+        File.WriteAllText(game, "#!/bin/sh\nprintf '%s\\n' \"$PWD\" \"$@\" > \"$PWD/arguments.txt\"\n");
+        Process.Start("chmod", $"+x \"{game}\"")!.WaitForExit();
+
+        using var receiver = RunReceiver(NewFolder("cryoradio-home-"), $"\"{game}\" -nosteam \"-user two words\"");
+
+        Assert.Equal(0, receiver.ExitCode);
+        Assert.Equal(new[] { gameFolder, "-nosteam", "-user two words" }, File.ReadAllLines(Path.Combine(gameFolder, "arguments.txt")));
     }
 
     [Theory]
@@ -35,5 +46,17 @@ public sealed class ProgramTests
         Assert.Equal(name is not null, ReceiverGameContext.IsKnown);
         Assert.Equal(name ?? "the game", ReceiverGameContext.DisplayName);
         Assert.Equal(name ?? "the game", ReceiverGameContext.CloseName);
+    }
+
+    private static string NewFolder(string prefix) =>
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N"))).FullName;
+
+    private static Process RunReceiver(string home, string arguments)
+    {
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "CryoRadioReceiver.exe")}\" {arguments}") { UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = home;
+        var receiver = Process.Start(start)!;
+        Assert.True(receiver.WaitForExit(60_000));
+        return receiver;
     }
 }

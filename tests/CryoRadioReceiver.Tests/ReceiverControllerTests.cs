@@ -61,6 +61,42 @@ public sealed class ReceiverControllerTests
         }
     }
 
+    [Fact]
+    public async Task RestartOpensANewStreamConnectionAndPlaysAgain()
+    {
+        AppLogger.Initialise("restart-test.log");
+        var log = Path.Combine(AppPaths.LogDirectory, "restart-test.log");
+        int Connections() => File.ReadAllLines(log).Count(line => line.Contains("Receiving wss://"));
+        var paths = new BridgePaths("CryoRadio");
+        Directory.CreateDirectory(paths.DirectoryPath);
+        using var writing = new CancellationTokenSource();
+        var game = Task.Run(async () =>
+        {
+            while (!writing.IsCancellationRequested)
+            {
+                File.WriteAllText(paths.StatePath, StateJson());
+                await Task.Delay(200);
+            }
+        });
+        var controller = new ReceiverController();
+        try
+        {
+            controller.Start();
+            await WaitFor(() => controller.UiState.Status == "Playing");
+            Assert.Equal(1, Connections());
+
+            controller.RequestRestart();
+            await WaitFor(() => Connections() == 2);
+            await WaitFor(() => controller.UiState.Status == "Playing");
+        }
+        finally
+        {
+            writing.Cancel();
+            await game;
+            await controller.DisposeAsync();
+        }
+    }
+
     public static TheoryData<string?, bool, bool, string, bool, double, double> BridgeStates => new()
     {
         { null, false, false, "state-file-missing", false, 0, 0 },

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
+using Microsoft.Win32;
 using System.Text.Json;
 using Xunit;
 
@@ -55,6 +57,34 @@ public sealed class ReceiverUpdateServiceTests
         Assert.Contains("bytes", error.Message);
         Assert.False(File.Exists(AppPaths.PendingUpdatePath));
         Assert.Empty(Directory.GetFiles(AppPaths.UpdateDirectory, "*.exe*"));
+    }
+
+    [Fact]
+    public async Task AnUninstallRequestStartsTheRegisteredUninstallerOnceAfterTheGame()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cryoradio uninstall " + Guid.NewGuid().ToString("N"))).FullName;
+        var uninstaller = Path.Combine(folder, "Uninstall.sh");
+        var started = Path.Combine(folder, "started.txt");
+        File.WriteAllText(uninstaller, $"#!/bin/sh\necho \"$*\" >> '{started}'\n");
+        Process.Start("chmod", $"+x \"{uninstaller}\"")!.WaitForExit();
+        const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\CryoRadioReceiver_is1";
+        using (var entry = Registry.CurrentUser.CreateSubKey(key))
+        {
+            entry.SetValue("DisplayName", "CryoRadio Receiver");
+            entry.SetValue("UninstallString", $"\"{uninstaller}\" /SILENT");
+        }
+
+        ReceiverUpdateService.RequestUninstallAfterGameExit();
+        ReceiverUpdateService.RunPendingActionsAfterGameExit();
+        ReceiverUpdateService.RunPendingActionsAfterGameExit();
+        await ReceiverControllerTests.WaitFor(() => File.Exists(started));
+        await Task.Delay(1000);
+        Assert.Equal(new[] { "/SILENT" }, File.ReadAllLines(started));
+
+        Registry.CurrentUser.DeleteSubKeyTree(key);
+        ReceiverUpdateService.RequestUninstallAfterGameExit();
+        var error = Assert.Throws<InvalidOperationException>(ReceiverUpdateService.RunPendingActionsAfterGameExit);
+        Assert.Contains("not registered", error.Message);
     }
 
     [Fact]
