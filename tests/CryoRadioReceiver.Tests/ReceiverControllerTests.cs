@@ -20,14 +20,7 @@ public sealed class ReceiverControllerTests
         Directory.CreateDirectory(paths.DirectoryPath);
         var radioOn = true;
         using var writing = new CancellationTokenSource();
-        var game = Task.Run(async () =>
-        {
-            while (!writing.IsCancellationRequested)
-            {
-                File.WriteAllText(paths.StatePath, StateJson(radioOn: Volatile.Read(ref radioOn)));
-                await Task.Delay(200);
-            }
-        });
+        var game = WriteStateLikeTheGame(paths, () => StateJson(radioOn: Volatile.Read(ref radioOn)), writing.Token);
         var controller = new ReceiverController();
         try
         {
@@ -70,14 +63,7 @@ public sealed class ReceiverControllerTests
         var paths = new BridgePaths("CryoRadio");
         Directory.CreateDirectory(paths.DirectoryPath);
         using var writing = new CancellationTokenSource();
-        var game = Task.Run(async () =>
-        {
-            while (!writing.IsCancellationRequested)
-            {
-                File.WriteAllText(paths.StatePath, StateJson());
-                await Task.Delay(200);
-            }
-        });
+        var game = WriteStateLikeTheGame(paths, () => StateJson(), writing.Token);
         var controller = new ReceiverController();
         try
         {
@@ -139,6 +125,15 @@ public sealed class ReceiverControllerTests
         Assert.Equal(stateValid ? 7 : -1, state.Sequence);
         Assert.Equal(reason == "invalid-state", state.Error is not null);
     }
+
+    private static Task WriteStateLikeTheGame(BridgePaths paths, Func<string> state, CancellationToken stop) => Task.Run(async () =>
+    {
+        while (!stop.IsCancellationRequested)
+        {
+            File.WriteAllText(paths.StatePath, state());
+            await Task.Delay(200);
+        }
+    });
 
     private static JsonElement? ReadStatus(BridgePaths paths)
     {
