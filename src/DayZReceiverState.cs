@@ -71,7 +71,7 @@ internal static class DayZCryoRadioModGate
             }
 
             using var document = JsonDocument.Parse(
-                File.ReadAllBytes(StatePath)
+                DayZReceiverState.ReadSharedText(StatePath)
             );
 
             var root = document.RootElement;
@@ -229,7 +229,7 @@ internal static class DayZReceiverState
     /// while it is read. The decoder throws on invalid UTF-8, which turns a corrupted read into a
     /// retry instead of text with replacement characters.
     /// </summary>
-    private static string ReadSharedText(string path)
+    internal static string ReadSharedText(string path)
     {
         using var stream = new FileStream(
             path,

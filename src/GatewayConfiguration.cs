@@ -158,11 +158,11 @@ internal sealed class GatewayConfiguration
         if (string.IsNullOrWhiteSpace(StationKey)
             || !Regex.IsMatch(StationKey, "^[a-z0-9][a-z0-9-]{1,63}$"))
             throw new InvalidDataException("Receiver station key is invalid.");
-        // Zero means unset. Otherwise it must be 88000-108000 in steps of 200, so 101300 passes
+        // Zero means unset. Otherwise it must be 88000-108000 in steps of 100, so 101300 passes
         // and 101250 fails.
         if (FrequencyKhz != 0
             && (FrequencyKhz < 88000 || FrequencyKhz > 108000
-                                     || FrequencyKhz % 200 != 0))
+                                     || FrequencyKhz % 100 != 0))
             throw new InvalidDataException("Receiver station frequency is invalid.");
         if (string.IsNullOrWhiteSpace(BridgeProfile))
             BridgeProfile = "CryoRadio";

@@ -69,6 +69,7 @@ public sealed class LiveAudioReceiver : IDisposable
 
     private bool _connected;
     private bool _buffering = true;
+    private bool _resumingAfterUnderrun;
     private bool _haveSequence;
     private uint _lastSequence;
     private long _lastTimelineMs;
@@ -539,14 +540,14 @@ public sealed class LiveAudioReceiver : IDisposable
             {
                 _frames.Clear();
                 _buffering = true;
+                _resumingAfterUnderrun = false;
                 return _silenceFrame;
             }
-            // Resuming needs only 12 frames, while HandleBinary requires 15 frames before first
-            // playback.
+            // Resuming after an underrun needs only 12 frames, while first playback needs 15.
             if (_buffering)
             {
-                if (_frames.Count >= ResumeBufferFrames)
-                    _buffering = false;
+                if (_frames.Count >= (_resumingAfterUnderrun ? ResumeBufferFrames : StartBufferFrames))
+                    _buffering = _resumingAfterUnderrun = false;
                 else
                     return _silenceFrame;
             }
@@ -556,6 +557,7 @@ public sealed class LiveAudioReceiver : IDisposable
             {
                 _underruns++;
                 _buffering = true;
+                _resumingAfterUnderrun = true;
                 return _silenceFrame;
             }
             return _frames.Dequeue();

@@ -67,6 +67,7 @@ public sealed class LivePcmReceiver : IDisposable
     private nint waveHandle = nint.Zero;
     private bool connected;
     private bool buffering = true;
+    private bool resumingAfterUnderrun;
     private bool haveSequence;
     private uint lastSequence;
     private long lastTimelineMs;
@@ -698,8 +699,8 @@ public sealed class LivePcmReceiver : IDisposable
                 }
             }
 
-            // GetNextFrame also ends buffering at 12 frames (240 ms). This check ends it from the
-            // network side at 15 (300 ms).
+            // GetNextFrame also ends buffering, at 12 frames (240 ms) after an underrun. This check
+            // ends it from the network side at 15 (300 ms).
             if (buffering && frames.Count >= StartBufferFrames)
             {
                 buffering = false;
@@ -879,6 +880,7 @@ public sealed class LivePcmReceiver : IDisposable
             {
                 frames.Clear();
                 buffering = true;
+                resumingAfterUnderrun = false;
                 // silenceFrame is shared and only read. ApplyGainAndPan writes into each buffer's
                 // own Output array.
                 return silenceFrame;
@@ -886,9 +888,10 @@ public sealed class LivePcmReceiver : IDisposable
 
             if (buffering)
             {
-                if (frames.Count >= ResumeBufferFrames)
+                if (frames.Count >= (resumingAfterUnderrun ? ResumeBufferFrames : StartBufferFrames))
                 {
                     buffering = false;
+                    resumingAfterUnderrun = false;
                 }
                 else
                 {
@@ -902,6 +905,7 @@ public sealed class LivePcmReceiver : IDisposable
             {
                 underruns++;
                 buffering = true;
+                resumingAfterUnderrun = true;
                 return silenceFrame;
             }
 

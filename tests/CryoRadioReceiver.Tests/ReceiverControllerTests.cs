@@ -83,6 +83,21 @@ public sealed class ReceiverControllerTests
         }
     }
 
+    [Fact]
+    public void LoadsAConfigurationTunedToAnOddTenthFrequency()
+    {
+        var installed = File.ReadAllText(AppPaths.PrimaryConfigPath);
+        try
+        {
+            File.WriteAllText(AppPaths.PrimaryConfigPath, installed.Replace("107400", "101300"));
+            Assert.Equal(101300, GatewayConfiguration.Load().FrequencyKhz);
+        }
+        finally
+        {
+            File.WriteAllText(AppPaths.PrimaryConfigPath, installed);
+        }
+    }
+
     public static TheoryData<string?, bool, bool, string, bool, double, double> BridgeStates => new()
     {
         { null, false, false, "state-file-missing", false, 0, 0 },
