@@ -30,12 +30,8 @@ internal sealed class ReceiverApplicationContext : ApplicationContext
         _receiverTitle = _gameContextKnown ? "CryoRadio Receiver - " + _gameDisplayName : "CryoRadio Receiver";
         _controller = new ReceiverController();
         _applicationIcon = LoadApplicationIcon();
-        ToolStripMenuItem statusItem = new ToolStripMenuItem("Starting");
-        statusItem.Enabled = false;
-        _statusItem = statusItem;
-        ToolStripMenuItem nowPlayingItem = new ToolStripMenuItem("No programme metadata");
-        nowPlayingItem.Enabled = false;
-        _nowPlayingItem = nowPlayingItem;
+        _statusItem = new ToolStripMenuItem("Starting") { Enabled = false };
+        _nowPlayingItem = new ToolStripMenuItem("No programme metadata") { Enabled = false };
         ToolStripMenuItem restartItem = new ToolStripMenuItem("Restart Receiver");
         _integrationItem = new ToolStripMenuItem("Enable or Repair Game Integrations...");
         _updateItem = new ToolStripMenuItem("Check for updates");
@@ -182,10 +178,10 @@ internal sealed class ReceiverApplicationContext : ApplicationContext
             await ReceiverUpdateService.DownloadAndStageAsync(manifest);
             MessageBox.Show("The Receiver update has been downloaded and verified." + Environment.NewLine + Environment.NewLine + "It will install automatically after you close " + _gameCloseName + ".", "CryoRadio Receiver update ready", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            AppLogger.Warning("Receiver update workflow failed: " + ex2.Message);
-            MessageBox.Show("The Receiver update could not be prepared." + Environment.NewLine + Environment.NewLine + ex2.Message, "CryoRadio Receiver update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            AppLogger.Warning("Receiver update workflow failed: " + ex.Message);
+            MessageBox.Show("The Receiver update could not be prepared." + Environment.NewLine + Environment.NewLine + ex.Message, "CryoRadio Receiver update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         finally
         {
