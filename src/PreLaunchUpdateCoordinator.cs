@@ -42,7 +42,7 @@ internal static class PreLaunchUpdateCoordinator
                 "Install this Receiver update before starting " + gameDisplayName + "?" + Environment.NewLine + Environment.NewLine +
                 "If you choose Yes, " + gameDisplayName + " will not start this time. After the Receiver setup finishes, press Play again.";
 
-            var results = MessageBox.Show(
+            var answer = MessageBox.Show(
                 prompt,
                 "CryoRadio Receiver Update",
                 MessageBoxButtons.YesNo,
@@ -50,7 +50,7 @@ internal static class PreLaunchUpdateCoordinator
                 MessageBoxDefaultButton.Button1);
 
             // Only Yes defers the launch.
-            if (results != DialogResult.Yes)
+            if (answer != DialogResult.Yes)
             {
                 AppLogger.Info("Player declined the pre-launch Receiver update before " + gameDisplayName + "; game launch will continue.");
                 return false;
