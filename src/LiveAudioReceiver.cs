@@ -387,13 +387,13 @@ public sealed class LiveAudioReceiver : IDisposable
         var headerBytes = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(6, 2));
         var sequence = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(8, 4));
         var timelineMs = BinaryPrimitives.ReadInt64LittleEndian(span.Slice(12, 8));
-        var sample = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(20, 4));
+        var sampleRate = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(20, 4));
         var channels = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(24, 2));
         var bits = BinaryPrimitives.ReadUInt16LittleEndian(span.Slice(26, 2));
         var payloadBytes = BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(28, 4));
         // The payloadBytes check must come before the addition, so the int cast cannot overflow.
         // The total length must equal header plus payload exactly.
-        if (headerBytes != PacketHeaderBytes || sample != SampleRate
+        if (headerBytes != PacketHeaderBytes || sampleRate != SampleRate
             || channels != Channels
             || payloadBytes > int.MaxValue
             || packet.Length != (int)(PacketHeaderBytes + payloadBytes))
@@ -490,7 +490,7 @@ public sealed class LiveAudioReceiver : IDisposable
     {
         try
         {
-            using var output = new CoreAudioPcmOutput((uint)SampleRate, (uint)Channels);
+            using var output = new CoreAudioPcmOutput(SampleRate, Channels);
             _audioInitialised.Set();
             var framePcm = new byte[FrameBytes];
             while (!_stopping)
@@ -585,14 +585,14 @@ public sealed class LiveAudioReceiver : IDisposable
             left *= 1 - pan;
         for (var index = 0; index < FrameBytes; index += 4)
         {
-            var source = BinaryPrimitives.ReadInt16LittleEndian(
+            var inputLeft = BinaryPrimitives.ReadInt16LittleEndian(
                 input.AsSpan(index, 2));
-            var source2 = BinaryPrimitives.ReadInt16LittleEndian(
+            var inputRight = BinaryPrimitives.ReadInt16LittleEndian(
                 input.AsSpan(index + 2, 2));
             var l = (short)Math.Clamp(
-                (int)Math.Round(source * left), short.MinValue, short.MaxValue);
+                (int)Math.Round(inputLeft * left), short.MinValue, short.MaxValue);
             var r = (short)Math.Clamp(
-                (int)Math.Round(source2 * right), short.MinValue, short.MaxValue);
+                (int)Math.Round(inputRight * right), short.MinValue, short.MaxValue);
             BinaryPrimitives.WriteInt16LittleEndian(
                 output.AsSpan(index, 2), l);
             BinaryPrimitives.WriteInt16LittleEndian(

@@ -1027,7 +1027,7 @@ public sealed class LivePcmReceiver : IDisposable
         networkThread = null;
         audioThread = null;
 
-        try { ((IDisposable)opusDecoder).Dispose(); } catch { }
+        try { opusDecoder.Dispose(); } catch { }
         ThrowIfFaulted();
     }
 }
