@@ -367,11 +367,9 @@ internal static class DeviceDataGetterProvisioning
         if (!File.Exists(StatePath)) return;
         GetterInstallState state = ReadInstallState();
         string target = Path.GetFullPath(state.target_path!);
-        const string suffix =
-            @"zombie\radio\devices\DeviceData.class";
         // The stored path comes from a file on disk, so it must at least end in the game's class
         // path before anything is deleted.
-        if (!target.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+        if (!target.EndsWith(TargetRelativePath, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException(
                 "Stored DeviceData target path is unsafe.");
